@@ -15,7 +15,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
     ///	This class contains methods to retrieve
     ///	error strings from the TestStand RStringName Repository
     /// </summary>
-    internal static class ErrorString
+    internal static class ErrorStringHelper
     {
         /// <summary>
         ///	This method retrieves an error description from the
@@ -128,7 +128,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             // the line above.
             if (mDbConnection == null)
             {
-                string exceptionMessage = ErrorString.GetErrorDescription(Engine, "CREATING_CON_RETURNED_NULL");
+                string exceptionMessage = ErrorStringHelper.GetErrorDescription(Engine, "CREATING_CON_RETURNED_NULL");
                 throw new ArgumentException(exceptionMessage);
             }
             mDatabase = metaDataManager.DatabaseType;
@@ -148,15 +148,15 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                 mDbConnection = metaDataManager.DbConnection;
                 if (mDbConnection == null)
                 {
-                    string exceptionMessage = ErrorString.GetErrorDescription(Engine, "CREATING_CON_RETURNED_NULL");
+                    string exceptionMessage = ErrorStringHelper.GetErrorDescription(Engine, "CREATING_CON_RETURNED_NULL");
                     throw new ArgumentException(exceptionMessage);
                 }
                 mDatabase = metaDataManager.GetDatabaseProduct(out mServer);
             }
             catch (Exception e)
             {
-                string exceptionMessage = ErrorString.GetErrorDescription(Engine, "ERROR_INIT_METADATA"),
-                errorMessage = ErrorString.GetErrorDescription(Engine, "ERROR_MSG", e.Message);
+                string exceptionMessage = ErrorStringHelper.GetErrorDescription(Engine, "ERROR_INIT_METADATA"),
+                errorMessage = ErrorStringHelper.GetErrorDescription(Engine, "ERROR_MSG", e.Message);
 
                 throw new ArgumentException(exceptionMessage + errorMessage);
             }

@@ -180,20 +180,20 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             catch (DbException ex)
             {
                 // get English error strings and combine with exception message
-                string error = ErrorString.GetErrorDescription(this.mDatabaseConnection.Engine,
+                string error = ErrorStringHelper.GetErrorDescription(this.mDatabaseConnection.Engine,
                     "ERROR_FETCHING_DATA", new Object[] { });
 
-                string ErrorMsg = ErrorString.GetErrorDescription(this.mDatabaseConnection.Engine, "ERROR_MSG",
+                string ErrorMsg = ErrorStringHelper.GetErrorDescription(this.mDatabaseConnection.Engine, "ERROR_MSG",
                     new Object[] { ex.Message });
                 throw new System.ArgumentException(error + ErrorMsg);
             }
             catch (Exception ex)
             {
                 // get English error strings and combine with exception message
-                string error = ErrorString.GetErrorDescription(this.mDatabaseConnection.Engine,
+                string error = ErrorStringHelper.GetErrorDescription(this.mDatabaseConnection.Engine,
                     "ERROR_FETCHING_DATA", new Object[] { });
 
-                string ErrorMsg = ErrorString.GetErrorDescription(this.mDatabaseConnection.Engine, "ERROR_MSG",
+                string ErrorMsg = ErrorStringHelper.GetErrorDescription(this.mDatabaseConnection.Engine, "ERROR_MSG",
                     new Object[] { ex.Message });
                 throw new System.ArgumentException(error + ErrorMsg);
             }
@@ -230,10 +230,10 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             catch (Exception ex)
             {
                 // get English error strings and combine with exception message
-                string error = ErrorString.GetErrorDescription(this.mDatabaseConnection.Engine,
+                string error = ErrorStringHelper.GetErrorDescription(this.mDatabaseConnection.Engine,
                     "ERROR_UPDATING_DATA", new Object[] { });
 
-                string ErrorMsg = ErrorString.GetErrorDescription(this.mDatabaseConnection.Engine, "ERROR_MSG",
+                string ErrorMsg = ErrorStringHelper.GetErrorDescription(this.mDatabaseConnection.Engine, "ERROR_MSG",
                     new Object[] { ex.Message });
                 throw new System.ArgumentException(error + ErrorMsg);
             }
@@ -254,10 +254,10 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             catch (Exception ex)
             {
                 // get English error strings and combine with exception message
-                string error = ErrorString.GetErrorDescription(this.mDatabaseConnection.Engine,
+                string error = ErrorStringHelper.GetErrorDescription(this.mDatabaseConnection.Engine,
                     "ERROR_DELETING_DATA", new Object[] { });
 
-                string ErrorMsg = ErrorString.GetErrorDescription(this.mDatabaseConnection.Engine, "ERROR_MSG",
+                string ErrorMsg = ErrorStringHelper.GetErrorDescription(this.mDatabaseConnection.Engine, "ERROR_MSG",
                     new Object[] { ex.Message });
                 throw new System.ArgumentException(error + ErrorMsg);
             }
@@ -289,10 +289,10 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             catch (Exception ex)
             {
                 // get English error strings and combine with exception message
-                string error = ErrorString.GetErrorDescription(this.mDatabaseConnection.Engine,
+                string error = ErrorStringHelper.GetErrorDescription(this.mDatabaseConnection.Engine,
                     "ERROR_CREATING_TABLE", new Object[] { });
 
-                string ErrorMsg = ErrorString.GetErrorDescription(this.mDatabaseConnection.Engine, "ERROR_MSG",
+                string ErrorMsg = ErrorStringHelper.GetErrorDescription(this.mDatabaseConnection.Engine, "ERROR_MSG",
                     new Object[] { ex.Message });
                 throw new System.ArgumentException(error + ErrorMsg);
             }

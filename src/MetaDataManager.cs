@@ -152,7 +152,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             }
             catch (System.ArgumentException)
             {
-                string errorMsg = ErrorString.GetErrorDescription(mEngine, "INVALID_CONNECTION_STRING");
+                string errorMsg = ErrorStringHelper.GetErrorDescription(mEngine, "INVALID_CONNECTION_STRING");
                 throw new System.ArgumentException(errorMsg);
             }
         }  // end function UpdateConnectionStringForMSDASQL
@@ -240,8 +240,8 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             }
             catch (Exception ExceptionCore)
             {
-                string errorMsg = ErrorString.GetErrorDescription(mEngine, "ERROR_FETCHING_DATABASE_PRODUCT");
-                string exceptionMessage = ErrorString.GetErrorDescription(mEngine, "ERROR_MSG", new object[] { ExceptionCore.Message });
+                string errorMsg = ErrorStringHelper.GetErrorDescription(mEngine, "ERROR_FETCHING_DATABASE_PRODUCT");
+                string exceptionMessage = ErrorStringHelper.GetErrorDescription(mEngine, "ERROR_MSG", new object[] { ExceptionCore.Message });
                 throw new System.ArgumentException(errorMsg + exceptionMessage);
             }
 
@@ -305,8 +305,8 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             }
             catch (Exception ExceptionCore)
             {
-                string errorMsg = ErrorString.GetErrorDescription(mEngine, "ERROR_FETCHING_METADATA");
-                string exceptionMessage = ErrorString.GetErrorDescription(mEngine, "ERROR_MSG", new object[] { ExceptionCore.Message });
+                string errorMsg = ErrorStringHelper.GetErrorDescription(mEngine, "ERROR_FETCHING_METADATA");
+                string exceptionMessage = ErrorStringHelper.GetErrorDescription(mEngine, "ERROR_MSG", new object[] { ExceptionCore.Message });
                 throw new System.ArgumentException(errorMsg + exceptionMessage);
             }
             return table;
