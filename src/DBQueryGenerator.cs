@@ -146,10 +146,10 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                 sql += " REFERENCES " + EncapsulateName(mGroupTableName) + " (" + EncapsulateName(GroupTableColumnNames[0]) + "),";
                 sql += Environment.NewLine;
             }
-            // Drops the final comma plus the two-character newline ("\r\n" on Windows), so that
-            // the last definition has no trailing separator. This relies on every definition line
-            // ending with "," followed by Environment.NewLine.
-            sql = sql.Remove(sql.Length - 3);
+            // Drops the final comma plus the newline, so that the last definition has no trailing
+            // separator. This relies on every definition line ending with "," followed by
+            // Environment.NewLine.
+            sql = sql.Remove(sql.Length - 1 - Environment.NewLine.Length);
             sql += Environment.NewLine + ")";
             return sql;
         }
