@@ -136,14 +136,15 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
 
         /// <summary>
         /// Wraps any failure, including the null-connection case, in an ArgumentException with
-        /// localized text. The metadata manager is disposed once the server and product are read.
+        /// localized text. The metadata manager is not disposed, because its open connection is
+        /// kept for the processor; DataManager.Dispose closes it.
         /// </summary>
         internal DatabaseConnection(string connectionString, string name, Engine engine)
         {
             mEngine = engine;
             try
             {
-                using MetaDataManager metaDataManager = new MetaDataManager(connectionString, name, engine);
+                MetaDataManager metaDataManager = new MetaDataManager(connectionString, name, engine);
                 mConnectionProperties = new DatabaseConnectionProperties(name, connectionString,metaDataManager.Provider);
                 mDbConnection = metaDataManager.DbConnection;
                 if (mDbConnection == null)
