@@ -20,7 +20,7 @@ namespace AldeLor.Tests
         internal static readonly string ConnectionString = Environment.GetEnvironmentVariable("PROPERTY_LOADER_CONNECTION_STRING")
             ?? "Driver={MariaDB Unicode};Server=127.0.0.1;Port=33306;Database=propertyloader;Uid=loader;Pwd=loader;";
 
-        internal static readonly Engine Engine = new Engine();
+        internal static readonly Engine HostEngine = new Engine();
 
         internal static IPropertyLoaderPlugins DiscoverPlugins()
         {
@@ -41,7 +41,7 @@ namespace AldeLor.Tests
 
         internal static PropertyLoaderContext Context(Operation operation, SequenceFile file, string source = null)
         {
-            return new PropertyLoaderContext { Engine = Engine, Operation = operation, TargetSequenceFile = file, SourceLocation = source ?? ConnectionString };
+            return new PropertyLoaderContext { Engine = HostEngine, Operation = operation, TargetSequenceFile = file, SourceLocation = source ?? ConnectionString };
         }
 
         internal static PropertyObject Options(PropertyLoaderContext context, string groupTable, string propertyTable, params (string Column, string Value)[] filter)
@@ -51,7 +51,7 @@ namespace AldeLor.Tests
             options.SetValString("PropertyTableName", 0, propertyTable);
             if (filter.Length > 0)
             {
-                PropertyObject array = Engine.NewPropertyObject(PropertyValueTypes.PropValType_NamedType, true, "NI_PropertyLoaderDatabaseFilter", 0);
+                PropertyObject array = HostEngine.NewPropertyObject(PropertyValueTypes.PropValType_NamedType, true, "NI_PropertyLoaderDatabaseFilter", 0);
                 array.SetNumElements(filter.Length, 0);
                 for (int i = 0; i < filter.Length; i++)
                 {
