@@ -161,11 +161,12 @@ namespace NationalInstruments.TestStand.PropertyLoader.Utility
 
         /// <summary>
         /// Reads the name, id and description attributes of a group's opening tag and records the
-        /// group, reusing one already recorded under the same ID.
+        /// group, reusing one already recorded under the same ID. A value ends at the quote that the
+        /// next attribute or the closing '>' follows, so a quote inside a value stays in it.
         /// </summary>
         private void OpenGroup(string groupTag)
         {
-            Dictionary<string, string> attributes = Regex.Matches(groupTag, @"(\w+)='([^']*)'")
+            Dictionary<string, string> attributes = Regex.Matches(groupTag, @"(\w+)='(.*?)'(?=\s+\w+='|>$)")
                 .ToDictionary(match => match.Groups[1].Value, match => match.Groups[2].Value, StringComparer.OrdinalIgnoreCase);
             List<PropertyLoaderGroup> groups = mSequenceFileLoader != null ? mSequenceFileLoader.PropertyLoaderGroups : mSourceContents.PropertySourceGroups;
             string id = attributes.GetValueOrDefault("id", "");

@@ -85,7 +85,8 @@ namespace AldeLor.Tests
             string groups = NewTableName("G"), properties = NewTableName("P");
             Export(Loader("/seq/Power.seq",
                 ("LIMITS", new[] { new[] { "MainSequence", "Locals", "Low", "1" }, new[] { "MainSequence", "Locals", "High", "2" } }),
-                ("SETTINGS", new[] { new[] { "", "FileGlobals", "Channel", "ai0" } })), groups, properties);
+                ("SETTINGS", new[] { new[] { "", "FileGlobals", "Channel", "ai0" } }),
+                ("", new[] { new[] { "MainSequence", "Locals", "Loose", "3" } })), groups, properties);
             // Without the sequence file column the row applies to every file.
             Export(Loader("/seq/Shared.seq", ("SHARED", new[] { new[] { "", "StationGlobals", "Operator", "anyone" } })), groups, properties, optionalColumns: 1);
             Export(Loader("/seq/Other.seq", ("LIMITS", new[] { new[] { "MainSequence", "Locals", "Low", "99" } })), groups, properties);
@@ -99,8 +100,10 @@ namespace AldeLor.Tests
             Assert.Equal("2", file.GetPropertyValue("MainSequence", "Locals", "High"));
             Assert.Equal("ai0", file.GetPropertyValue("", "FileGlobals", "Channel"));
             Assert.Equal("anyone", file.GetPropertyValue("", "StationGlobals", "Operator"));
-            Assert.Equal(new[] { "LIMITS", "SETTINGS", "SHARED" }, target.PropertyLoaderGroups.Select(g => g.ID));
-            PropertyLoaderGroup limits = target.PropertyLoaderGroups[0];
+            Assert.Equal("3", file.GetPropertyValue("MainSequence", "Locals", "Loose"));
+            Assert.Equal(new[] { "AFA3E865-055E-4267-B1E6-13960E0112F45", "LIMITS", "SETTINGS", "SHARED" }, target.PropertyLoaderGroups.Select(g => g.ID));
+            PropertyLoaderGroup defaultGroup = target.PropertyLoaderGroups[0], limits = target.PropertyLoaderGroups[1];
+            Assert.Equal(("<DEFAULT GROUP>", "This group is used to store properties which don't exist in any group"), (defaultGroup.Name, defaultGroup.Description));
             Assert.Equal(("Name of LIMITS", "About LIMITS"), (limits.Name, limits.Description));
             Assert.Equal(new[] { "Low", "High" }, limits.Properties.Select(p => p.PropertyLookup));
 
