@@ -121,11 +121,9 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         {
             mEngine = metaDataManager.Engine;
             mConnectionProperties = new DatabaseConnectionProperties(metaDataManager.ConnectionName,
-                                                                     metaDataManager.DbConnection.ConnectionString,
+                                                                     metaDataManager.DbConnection?.ConnectionString,
                                                                      metaDataManager.Provider);
             mDbConnection = metaDataManager.DbConnection;
-            // The null check comes after DbConnection.ConnectionString has already been read on
-            // the line above.
             if (mDbConnection == null)
             {
                 string exceptionMessage = ErrorStringHelper.GetErrorDescription(Engine, "CREATING_CON_RETURNED_NULL");
@@ -519,8 +517,8 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             }
 
             //if value is not defined then this column won't be passed down in the lineData list at all, so manually check the length
-            //of lineDataArray to be sure, if the column is missing, pass down an empty string
-            if (mGroupColNum.PropertyLookupColNum > lineDataArray.Length - 1)
+            //of lineDataArray to be sure, if the column is missing from the header or the line, pass down an empty string
+            if (mGroupColNum.PropertyLookupColNum == -1 || mGroupColNum.PropertyLookupColNum > lineDataArray.Length - 1)
             {
                 lineData.Add("");
             }
@@ -529,7 +527,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                 lineData.Add(lineDataArray[mGroupColNum.PropertyLookupColNum]);
             }
 
-            if (mGroupColNum.ValueColNum > lineDataArray.Length - 1)
+            if (mGroupColNum.ValueColNum == -1 || mGroupColNum.ValueColNum > lineDataArray.Length - 1)
             {
                 lineData.Add("");
             }

@@ -104,6 +104,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
 
             //Create the adapter object 
             mDataAdapter = factory.CreateDataAdapter();
+            mDataAdapter.SelectCommand = mDbCommand;
         }
 
         /// <summary>

@@ -25,9 +25,9 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         internal static void ValidateTable(MetaDataManager metaDataManager, string tableName, TableType tableType, PropertyLoaderContext propertyLoaderContext)
         {
             metaDataManager.TableName = tableName;
-            // A missing table is tolerated only on Import. Export requires the table to exist
-            // already.
-            if (!(metaDataManager.DoesTableExist(tableName)) && propertyLoaderContext.Operation != Operation.Import)
+            // A missing table is reported on every operation but Export, which creates its tables
+            // before it validates them.
+            if (!(metaDataManager.DoesTableExist(tableName)) && propertyLoaderContext.Operation != Operation.Export)
             {
                 string errorMessage = ErrorStringHelper.GetErrorDescription(propertyLoaderContext.Engine, "TABLE_NOT_FOUND", tableName);
                 throw new InvalidDataException(errorMessage);
@@ -245,7 +245,8 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                         isColumnTypeCorrect = true;
                     }
                     // All other columns in both the tables(group and property) should be of type string.
-                    else if (metaDataManager.IsManagedStringType(dataSource))
+                    else if (!(position == 0 && tableType == TableType.Property_Table)
+                        && metaDataManager.IsManagedStringType(dataSource))
                     {
                         isColumnTypeCorrect = true;
                     }

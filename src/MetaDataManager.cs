@@ -158,9 +158,10 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         }  // end function UpdateConnectionStringForMSDASQL
 
         /// <summary>
-        /// Opens the connection in the constructor, so a failure here leaves no object to dispose.
-        /// The order matters: the string is rewritten before the provider is chosen, and the
-        /// product is detected on the open connection.
+        /// Opens the connection in the constructor. A failure here leaves the caller no object to
+        /// dispose, so the connection is disposed before the error is passed on. The order
+        /// matters: the string is rewritten before the provider is chosen, and the product is
+        /// detected on the open connection.
         /// </summary>
         internal MetaDataManager(string connectionString, string connectionName, Engine engine)
         {
@@ -172,7 +173,15 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             mConnectionName = connectionName;
             mDbConnection = GetDbConnection(connectionString, mProvider);
             string ServerInfo = "";
-            mDBMSTypes = GetDatabaseProduct(out ServerInfo);
+            try
+            {
+                mDBMSTypes = GetDatabaseProduct(out ServerInfo);
+            }
+            catch
+            {
+                mDbConnection.Dispose();
+                throw;
+            }
         }
 
         internal static DbConnection GetDbConnection(string connectionString, string provider)
@@ -328,7 +337,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         {
             // The table and database names are inserted as escaped literals, because this query is
             // built as text rather than with parameters.
-            DbCommand command = mDbConnection.CreateCommand();
+            using DbCommand command = mDbConnection.CreateCommand();
             command.CommandText = MYSQL_COLUMNSCHEMA_QUERY.Replace("%1", EscapeMySqlLiteral(TableName)).Replace("%2", EscapeMySqlLiteral(mDbConnection.Database));
             DataTable dataTable = new DataTable();
             dataTable.Load(command.ExecuteReader());

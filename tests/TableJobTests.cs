@@ -108,6 +108,11 @@ namespace AldeLor.Tests
 
             dbDataProcessor.DeletePropertiesFromTable(properties, "A", "GROUP_ID", "A", "SEQUENCE_FILE_NAME");
             Assert.Equal("z1,b1", lookups(dbDataProcessor.GetPropertyDataTable(properties, null)));
+
+            // The data manager reads a query it was given without a refresh of its adapter.
+            using DataManager dataManager = new DataManager(new DatabaseConnection(ConnectionString, "DefaullConnection", HostEngine), "`", "`");
+            dataManager.ConfigureSQLQuery($"SELECT PROPERTY_LOOKUP FROM {properties} ORDER BY ID");
+            Assert.Equal("b1,z1", lookups(dataManager.GetData()));
         }
 
         [Theory]
@@ -144,9 +149,10 @@ namespace AldeLor.Tests
         public void MissingTableIsReported()
         {
             string groups = NewTableName("G"), properties = NewTableName("P");
+            Assert.Equal($"The table '{groups}' was not found.", ValidateImport(groups, properties));
             Assert.Equal($"The table '{groups}' was not found.", ValidateImport(groups, properties, Operation.Refresh));
-            // On Import the missing table's columns are counted instead.
-            Assert.Equal($"0 columns were found in the Groups table '{groups}'; it must have 3.", ValidateImport(groups, properties));
+            // Export creates its tables before it validates them, so only their columns are counted.
+            Assert.Equal($"0 columns were found in the Groups table '{groups}'; it must have 3.", ValidateImport(groups, properties, Operation.Export));
         }
 
         [Theory]
