@@ -27,7 +27,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         /// <returns>string</returns>
         public static string GetErrorDescription(Engine engine, string key, params object[] args)
         {
-            return RStringFormat(engine, "PL_PLUGIN", key, args);
+            return RStringFormat(engine, DBConstants.SECTION_NAME, key, args);
         }
 
         /// <summary>
@@ -226,7 +226,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             // Create property loader file data creator instance.
             mPropertyLoaderFileDataCreator = new PropertyLoaderFileDataCreator(mPropertyLoaderContext, mSequenceFileLoader, mPluginOptions.GetExportPluginOptions());
 
-            using MetaDataManager metaDataManager = new MetaDataManager(mPropertyLoaderContext.SourceLocation, "DefaullConnection", mPropertyLoaderContext.Engine);
+            using MetaDataManager metaDataManager = new MetaDataManager(mPropertyLoaderContext.SourceLocation, DBConstants.CONNECTION_NAME, mPropertyLoaderContext.Engine);
             DBDataProcessor dbDataProcessor = mDBDataProcessor = new DBDataProcessor(metaDataManager);
 
             try

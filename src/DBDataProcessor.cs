@@ -28,9 +28,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         /// <param name="engine">Specifies the TestStand API Engine <see cref="Engine"/> object.</param>
         public DBDataProcessor(string connectionString, Engine engine)
         {
-            // The connection name passed here is the same literal that GetTablesInDatabase passes
-            // to MetaDataManager. Keep the two in step.
-            m_databaseConnection = new DatabaseConnection(connectionString,"DefaullConnection",engine);
+            m_databaseConnection = new DatabaseConnection(connectionString,DBConstants.CONNECTION_NAME,engine);
             mDbQueryGenerator = new DBQueryGenerator(m_databaseConnection);
             // The data manager takes the identifier quote prefix and suffix from the generator, so
             // the generator has to be built first.

@@ -194,7 +194,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         {
             // The data manager and its connection exist only inside this block, so the table
             // loading in Initialize has to happen here and not later.
-            using (MetaDataManager dataManager = new MetaDataManager(mPropertyLoaderContext.SourceLocation, "DefaullConnection", mPropertyLoaderContext.Engine))
+            using (MetaDataManager dataManager = new MetaDataManager(mPropertyLoaderContext.SourceLocation, DBConstants.CONNECTION_NAME, mPropertyLoaderContext.Engine))
             {
                 DatabaseTableValidation.ValidateTable(dataManager, mPluginOptions.GroupTableName,                                                                                TableType.Group_Table, mPropertyLoaderContext);
                 DatabaseTableValidation.ValidateTable(dataManager, mPluginOptions.PropertiesTableName,                                                                         TableType.Property_Table, mPropertyLoaderContext);

@@ -29,7 +29,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             {
                 if (!(string.IsNullOrEmpty(connectionString)))
                 {
-                    using (MetaDataManager metaDataManager = new MetaDataManager(connectionString, "DefaullConnection", engine))
+                    using (MetaDataManager metaDataManager = new MetaDataManager(connectionString, DBConstants.CONNECTION_NAME, engine))
                     {
                         DataTable tablesTable = metaDataManager.GetTable();
 

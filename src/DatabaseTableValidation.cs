@@ -66,7 +66,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             int count = columnTable.Rows.Count;
             // ODBC schema data keeps the native type in SQLType, while the other providers use
             // NativeDataType.
-            string nativeDataTypeColumnName = String.Equals("System.Data.Odbc", metaDataManager.Provider, StringComparison.Ordinal) ? "SQLType" : "NativeDataType";
+            string nativeDataTypeColumnName = String.Equals(MetaDataManager.ODBCPROVIDER, metaDataManager.Provider, StringComparison.Ordinal) ? "SQLType" : "NativeDataType";
             int dataTypeColIndex = dataTypeTable.Columns.IndexOf("DataType");
 
             for (int i = 0; i < count; i++)
@@ -268,7 +268,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         {
             bool isColumnTypeCorrect = false;
 
-            if (MiscUtil.StringEqualsIgnoreCase(metaDataManager.Provider, "System.Data.OleDb"))
+            if (MiscUtil.StringEqualsIgnoreCase(metaDataManager.Provider, MetaDataManager.OLEDBPROVIDER))
             {
                 if (position == 0 && tableType == TableType.Property_Table)
                 {
@@ -329,7 +329,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                     }
                 }
             }
-            else if (MiscUtil.StringEqualsIgnoreCase(metaDataManager.Provider, "System.Data.Odbc"))
+            else if (MiscUtil.StringEqualsIgnoreCase(metaDataManager.Provider, MetaDataManager.ODBCPROVIDER))
             {
                 if (position == 0 && tableType == TableType.Property_Table)
                 {
