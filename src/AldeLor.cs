@@ -426,44 +426,44 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                 {
                     throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "EMPTY_GROUP_HEADER_COL", Convert.ToString(columnIndex + 1, CultureInfo.CurrentCulture)));
                 }
-                if (MiscUtil.StringEqualsIgnoreCase(columnValue, "<Category>"))
+                if (MiscUtil.StringEqualsIgnoreCase(columnValue, DatabasePluginConstants.CategoryColHeader))
                 {
                     if (mGroupColNum.CategoryColNum != -1)
                     {
-                        throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL", "<Category>", Convert.ToString(mGroupColNum.CategoryColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(columnIndex + 1, CultureInfo.CurrentCulture)));
+                        throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL", DatabasePluginConstants.CategoryColHeader, Convert.ToString(mGroupColNum.CategoryColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(columnIndex + 1, CultureInfo.CurrentCulture)));
                     }
                     mGroupColNum.CategoryColNum = columnIndex;
 
                 }
-                else if (MiscUtil.StringEqualsIgnoreCase(columnValue, "<PropertyLookup>"))
+                else if (MiscUtil.StringEqualsIgnoreCase(columnValue, DatabasePluginConstants.PropertyLookupColHeader))
                 {
                     if (mGroupColNum.PropertyLookupColNum != -1)
                     {
-                        throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL", "<PropertyLookup>", Convert.ToString(mGroupColNum.PropertyLookupColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(columnIndex + 1, CultureInfo.CurrentCulture)));
+                        throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL", DatabasePluginConstants.PropertyLookupColHeader, Convert.ToString(mGroupColNum.PropertyLookupColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(columnIndex + 1, CultureInfo.CurrentCulture)));
                     }
                     mGroupColNum.PropertyLookupColNum = columnIndex;
                 }
-                else if (MiscUtil.StringEqualsIgnoreCase(columnValue, "<AliasName>"))
+                else if (MiscUtil.StringEqualsIgnoreCase(columnValue, DatabasePluginConstants.AliasNameColHeader))
                 {
                     if (mGroupColNum.AliasNameColNum != -1)
                     {
-                        throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL", "<AliasName>", Convert.ToString(mGroupColNum.AliasNameColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(columnIndex + 1, CultureInfo.CurrentCulture)));
+                        throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL", DatabasePluginConstants.AliasNameColHeader, Convert.ToString(mGroupColNum.AliasNameColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(columnIndex + 1, CultureInfo.CurrentCulture)));
                     }
                     mGroupColNum.AliasNameColNum = columnIndex;
                 }
-                else if (MiscUtil.StringEqualsIgnoreCase(columnValue, "<Value>"))
+                else if (MiscUtil.StringEqualsIgnoreCase(columnValue, DatabasePluginConstants.ValueColHeader))
                 {
                     if (mGroupColNum.ValueColNum != -1)
                     {
-                        throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL", "<Value>", Convert.ToString(mGroupColNum.ValueColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(columnIndex + 1, CultureInfo.CurrentCulture)));
+                        throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL", DatabasePluginConstants.ValueColHeader, Convert.ToString(mGroupColNum.ValueColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(columnIndex + 1, CultureInfo.CurrentCulture)));
                     }
                     mGroupColNum.ValueColNum = columnIndex;
                 }
-                else if (MiscUtil.StringEqualsIgnoreCase(columnValue, "<Sequence>"))
+                else if (MiscUtil.StringEqualsIgnoreCase(columnValue, DatabasePluginConstants.SequenceColHeader))
                 {
                     if (mGroupColNum.SequenceColNum != -1)
                     {
-                        throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL", "<Sequence>", Convert.ToString(mGroupColNum.SequenceColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(columnIndex + 1, CultureInfo.CurrentCulture)));
+                        throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL", DatabasePluginConstants.SequenceColHeader, Convert.ToString(mGroupColNum.SequenceColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(columnIndex + 1, CultureInfo.CurrentCulture)));
                     }
                     mGroupColNum.SequenceColNum = columnIndex;
                 }
@@ -539,7 +539,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             // With overwrite on, the group's rows were already deleted, so every row is added as
             // new (-1). With overwrite off, a row whose key matches an existing row updates that
             // row.
-            int rowIndex = -1;
+            int rowIndex = DatabasePluginConstants.ADD_NEW_ROW;
             if (!mPluginOptions.OverwriteExistingRecords)
             {
                 string key = CreateKeyUsingDelimiter(lineData);
@@ -625,10 +625,10 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         private string CreateKeyUsingDelimiter(List<string> lineData)
         {
             string[] lineDataArray = lineData.ToArray();
-            string groupId = lineDataArray[1] + "$_TS_$" + lineDataArray[1].Length.ToString() + "$_TS_$";
-            string sequenceFileName = lineDataArray[2] + "$_TS_$" + lineDataArray[2].Length.ToString() + "$_TS_$";
-            string sequenceName = lineDataArray[3] + "$_TS_$" + lineDataArray[3].Length.ToString() + "$_TS_$";
-            string propertyLookup = lineDataArray[4] + "$_TS_$" + lineDataArray[4].Length.ToString() + "$_TS_$";
+            string groupId = lineDataArray[1] + DatabasePluginConstants.Delimiter + lineDataArray[1].Length.ToString() + DatabasePluginConstants.Delimiter;
+            string sequenceFileName = lineDataArray[2] + DatabasePluginConstants.Delimiter + lineDataArray[2].Length.ToString() + DatabasePluginConstants.Delimiter;
+            string sequenceName = lineDataArray[3] + DatabasePluginConstants.Delimiter + lineDataArray[3].Length.ToString() + DatabasePluginConstants.Delimiter;
+            string propertyLookup = lineDataArray[4] + DatabasePluginConstants.Delimiter + lineDataArray[4].Length.ToString() + DatabasePluginConstants.Delimiter;
 
             string aliasName = "";
             string value = "";
@@ -647,7 +647,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             // ignored for the key.
             MiscUtil.GetPropertyInformation(mPropertyLoaderContext.Engine, valueTypeMask, lineDataArray[5], out aliasName, out value, out valueType, out anyType);
 
-            string aliasNamePropertyLoader = aliasName + "$_TS_$" + aliasName.Length.ToString() + "$_TS_$";
+            string aliasNamePropertyLoader = aliasName + DatabasePluginConstants.Delimiter + aliasName.Length.ToString() + DatabasePluginConstants.Delimiter;
             return groupId + sequenceFileName + sequenceName + propertyLookup + aliasNamePropertyLoader;
         }
 
@@ -661,7 +661,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         private void UpdateGroupTable(PropertyLoaderGroup propertyLoaderGroup)
         {
             List<string> lineData = new List<string>();
-            int rowIndex = -1;
+            int rowIndex = DatabasePluginConstants.ADD_NEW_ROW;
 
             // An empty group ID is replaced by a fixed default ID before the lookup. Later code
             // reads mCurrentGroupID, so property rows of the group are stored under that same
@@ -672,7 +672,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                 //make the local variable have default ID value because after this method
                 //is called, mCurrentGroupID is used throught the code
                 //to identify the group
-                mCurrentGroupID = "AFA3E865-055E-4267-B1E6-13960E0112F45";
+                mCurrentGroupID = DatabasePluginConstants.DEFAULT_GROUP_ID;
             }
 
             // If the ID is already in the group table, its row is updated. Otherwise -1 requests a
@@ -683,15 +683,15 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             }
             else
             {
-                rowIndex = -1;
+                rowIndex = DatabasePluginConstants.ADD_NEW_ROW;
             }
 
             lineData.Clear();
             if (string.IsNullOrEmpty(propertyLoaderGroup.ID))
             {
-                lineData.Add("AFA3E865-055E-4267-B1E6-13960E0112F45");
-                lineData.Add("<DEFAULT GROUP>");
-                lineData.Add("This group is used to store properties which don't exist in any group");
+                lineData.Add(DatabasePluginConstants.DEFAULT_GROUP_ID);
+                lineData.Add(DatabasePluginConstants.DEFAULT_GROUP_NAME);
+                lineData.Add(DatabasePluginConstants.DEFAULT_GROUP_DESC);
             }
             else
             {

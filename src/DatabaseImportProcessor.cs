@@ -162,7 +162,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                         // send the PropertyGroup End Marker tag if this is not the first group found.
                         if (string.IsNullOrEmpty(groupIDKeepRecord) == false)
                         {
-                            this.SendPropertyGroupDataToInterpretLine("<PropertyGroup>");
+                            this.SendPropertyGroupDataToInterpretLine(DatabasePluginConstants.GROUP_END_MARKER);
                         }
                         // save off the current groupID so in future check for switching of groups can be made.
                         groupIDKeepRecord = groupID;
@@ -236,12 +236,12 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         internal void SendColumnMappingToInterpretLine()
         {
             List<string> ColumnMapping = new List<string>();
-            ColumnMapping.Add("<Sequence>");
-            ColumnMapping.Add("<Category>");
+            ColumnMapping.Add(DatabasePluginConstants.SequenceColHeader);
+            ColumnMapping.Add(DatabasePluginConstants.CategoryColHeader);
             // Only four tags are ever sent here, so the AliasName branch in
             // CreateLocalColumnMapping is never reached from this class.
-            ColumnMapping.Add("<PropertyLookup>");
-            ColumnMapping.Add("<Value>");
+            ColumnMapping.Add(DatabasePluginConstants.PropertyLookupColHeader);
+            ColumnMapping.Add(DatabasePluginConstants.ValueColHeader);
             mDataInterpreter.InterpretLine(ColumnMapping, -1);
             // The same list goes to the interpreter and to the local mapping, so both see
             // identical column positions.
@@ -272,52 +272,52 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                     throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "EMPTY_GROUP_HEADER_COL",
                         new Object[] { Convert.ToString(i + 1, CultureInfo.CurrentCulture) }));
                 }
-                else if (MiscUtil.StringEqualsIgnoreCase(colName, "<Category>"))
+                else if (MiscUtil.StringEqualsIgnoreCase(colName, DatabasePluginConstants.CategoryColHeader))
                 {
                     if (mGroupColNum.CategoryColNum != -1)
                     {
                         throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL",
-                            new Object[] { "<Category>", Convert.ToString(mGroupColNum.CategoryColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(i + 1, CultureInfo.CurrentCulture) }));
+                            new Object[] { DatabasePluginConstants.CategoryColHeader, Convert.ToString(mGroupColNum.CategoryColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(i + 1, CultureInfo.CurrentCulture) }));
                     }
                     else
                         mGroupColNum.CategoryColNum = i;
                 }
-                else if (MiscUtil.StringEqualsIgnoreCase(colName, "<PropertyLookup>"))
+                else if (MiscUtil.StringEqualsIgnoreCase(colName, DatabasePluginConstants.PropertyLookupColHeader))
                 {
                     if (mGroupColNum.PropertyLookupColNum != -1)
                     {
                         throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL",
-                            new Object[] { "<PropertyLookup>", Convert.ToString(mGroupColNum.PropertyLookupColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(i + 1, CultureInfo.CurrentCulture) }));
+                            new Object[] { DatabasePluginConstants.PropertyLookupColHeader, Convert.ToString(mGroupColNum.PropertyLookupColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(i + 1, CultureInfo.CurrentCulture) }));
                     }
                     else
                         mGroupColNum.PropertyLookupColNum = i;
                 }
-                else if (MiscUtil.StringEqualsIgnoreCase(colName, "<AliasName>"))
+                else if (MiscUtil.StringEqualsIgnoreCase(colName, DatabasePluginConstants.AliasNameColHeader))
                 {
                     if (mGroupColNum.AliasNameColNum != -1)
                     {
                         throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL",
-                            new Object[] { "<AliasName>", Convert.ToString(mGroupColNum.AliasNameColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(i + 1, CultureInfo.CurrentCulture) }));
+                            new Object[] { DatabasePluginConstants.AliasNameColHeader, Convert.ToString(mGroupColNum.AliasNameColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(i + 1, CultureInfo.CurrentCulture) }));
                     }
                     else
                         mGroupColNum.AliasNameColNum = i;
                 }
-                else if (MiscUtil.StringEqualsIgnoreCase(colName, "<Value>"))
+                else if (MiscUtil.StringEqualsIgnoreCase(colName, DatabasePluginConstants.ValueColHeader))
                 {
                     if (mGroupColNum.ValueColNum != -1)
                     {
                         throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL",
-                            new Object[] { "<Value>", Convert.ToString(mGroupColNum.ValueColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(i + 1, CultureInfo.CurrentCulture) }));
+                            new Object[] { DatabasePluginConstants.ValueColHeader, Convert.ToString(mGroupColNum.ValueColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(i + 1, CultureInfo.CurrentCulture) }));
                     }
                     else
                         mGroupColNum.ValueColNum = i;
                 }
-                else if (MiscUtil.StringEqualsIgnoreCase(colName, "<Sequence>"))
+                else if (MiscUtil.StringEqualsIgnoreCase(colName, DatabasePluginConstants.SequenceColHeader))
                 {
                     if (mGroupColNum.SequenceColNum != -1)
                     {
                         throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "REPEATED_GROUP_HEADER_COL",
-                            new Object[] { "<Sequence>", Convert.ToString(mGroupColNum.SequenceColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(i + 1, CultureInfo.CurrentCulture) }));
+                            new Object[] { DatabasePluginConstants.SequenceColHeader, Convert.ToString(mGroupColNum.SequenceColNum + 1, CultureInfo.CurrentCulture), Convert.ToString(i + 1, CultureInfo.CurrentCulture) }));
                     }
                     else
                         mGroupColNum.SequenceColNum = i;
@@ -347,7 +347,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             string GroupInformationToInterpret = "";
 
             // If end tag is found pass the tag to interpret and return.
-            if (MiscUtil.StringEqualsIgnoreCase(GroupEndMarkerOrGroupID, "<PropertyGroup>"))
+            if (MiscUtil.StringEqualsIgnoreCase(GroupEndMarkerOrGroupID, DatabasePluginConstants.GROUP_END_MARKER))
             {
                 GroupInformationList = new List<string>();
                 GroupInformationList.Add(GroupEndMarkerOrGroupID);

@@ -381,7 +381,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             }
 
             // Get the table names to pass as arguments to the DatabaseView app
-            string tableName = pluginSpecificOptions.GetValString("PropertyTableName", 0);
+            string tableName = pluginSpecificOptions.GetValString(DatabasePluginConstants.PropertyTableNameLookup, 0);
 
             string connectionName = "Property Loader";
             // The values are wrapped in double quotes so that spaces stay inside one argument. A

@@ -144,8 +144,8 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         {
             ConnectionString = "";
             OverwriteExistingRecords = false;
-            GroupTableName = "GROUP_DESC";
-            PropertiesTableName = "PROPERTIES";
+            GroupTableName = DatabasePluginConstants.DEFAULT_GROUP_TABLE;
+            PropertiesTableName = DatabasePluginConstants.DEFAULT_PROPERTIES_TABLE;
             mOptionalInformations = DatabaseOptionalColumnValues.None;
         }
 
@@ -184,9 +184,9 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                 GroupTableName = options.GetValString("GroupTableName", 0);
             }
 
-            if (options.Exists("PropertyTableName", 0))
+            if (options.Exists(DatabasePluginConstants.PropertyTableNameLookup, 0))
             {
-                PropertiesTableName = options.GetValString("PropertyTableName", 0);
+                PropertiesTableName = options.GetValString(DatabasePluginConstants.PropertyTableNameLookup, 0);
             }
 
             // Sneak In a read for the FilterOptions
