@@ -386,14 +386,14 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             string connectionName = "Property Loader";
             // The values are wrapped in double quotes so that spaces stay inside one argument. A
             // double quote inside the values is not escaped.
-            string arg1 = "-connectionstring \"" + source + "\"";
-            string arg2 = "-connectionname \"" + connectionName + "\"";
+            string arg1 = DatabasePluginConstants.ConnectionStringArgument + " \"" + source + "\"";
+            string arg2 = DatabasePluginConstants.ConnectionNameArgument + " \"" + connectionName + "\"";
             string arg3 = "";
 
             // Without a table name the viewer opens with no table selected.
             if (!string.IsNullOrEmpty(tableName))
             {
-                arg3 = "-viewtable \"" + tableName + "\"";
+                arg3 = DatabasePluginConstants.ViewTableArgument + " \"" + tableName + "\"";
             }
 
             string testStandPath = propertyLoaderContext.Engine.GetTestStandPath(TestStandPaths.TestStand);
@@ -403,11 +403,11 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             // process. Every other case uses Components\Tools.
             if (IsDevBuild(propertyLoaderContext.Engine) && Environment.Is64BitProcess)
             {
-                appPath = Path.Combine(testStandPath, @"Components_x64\Tools\DatabaseView\", "DatabaseView.exe");
+                appPath = Path.Combine(testStandPath, DatabasePluginConstants.DEV_64BIT_PATH, DatabasePluginConstants.DatabaseViewModuleName);
             }
             else
             {
-                appPath = Path.Combine(testStandPath, @"Components\Tools\DatabaseView\", "DatabaseView.exe");
+                appPath = Path.Combine(testStandPath, DatabasePluginConstants.PATH, DatabasePluginConstants.DatabaseViewModuleName);
             }
 
             using (Process p = new Process())
@@ -416,7 +416,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                 p.StartInfo.FileName = appPath;
                 // The arguments are joined with single spaces. arg3 comes last, so an empty table
                 // name leaves only a trailing space.
-                p.StartInfo.Arguments = arg1 + " " + arg2 + " " + "-useexisting " + arg3;
+                p.StartInfo.Arguments = arg1 + " " + arg2 + " " + DatabasePluginConstants.UseExistingArgument + " " + arg3;
                 p.StartInfo.Arguments += MakeEnvironmentArg(propertyLoaderContext.Engine.GetEnvironmentPath());
 
                 // The process is started and not waited for. Disposing it releases the handle but
@@ -440,7 +440,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             {
                 // The leading space separates this from the previous argument. An empty or null
                 // path adds nothing.
-                environmentArg = " /env \"" + path + "\"";
+                environmentArg = " " + DatabasePluginConstants.ENV_ARG_PREFIX + " \"" + path + "\"";
             }
             return environmentArg;
         }
@@ -455,7 +455,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             string tsInstallDirectory = engine.GetTestStandPath(TestStandPaths.TestStand);
             // The beacon file in Bin marks a developer build only by its presence, so its contents
             // are never read.
-            string devBuildBeacon = Path.Combine(tsInstallDirectory, @"Bin\", "DEV BUILD BEACON (Do not delete or install).txt");
+            string devBuildBeacon = Path.Combine(tsInstallDirectory, DatabasePluginConstants.BIN_PATH, DatabasePluginConstants.BEACON_FILE_NAME);
 
             if (File.Exists(devBuildBeacon))
             {
