@@ -625,10 +625,10 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         private string CreateKeyUsingDelimiter(List<string> lineData)
         {
             string[] lineDataArray = lineData.ToArray();
-            string groupId = lineDataArray[1] + DatabasePluginConstants.Delimiter + lineDataArray[1].Length.ToString() + DatabasePluginConstants.Delimiter;
-            string sequenceFileName = lineDataArray[2] + DatabasePluginConstants.Delimiter + lineDataArray[2].Length.ToString() + DatabasePluginConstants.Delimiter;
-            string sequenceName = lineDataArray[3] + DatabasePluginConstants.Delimiter + lineDataArray[3].Length.ToString() + DatabasePluginConstants.Delimiter;
-            string propertyLookup = lineDataArray[4] + DatabasePluginConstants.Delimiter + lineDataArray[4].Length.ToString() + DatabasePluginConstants.Delimiter;
+            string groupId = lineDataArray[DatabasePluginConstants.GROUP_ID] + DatabasePluginConstants.Delimiter + lineDataArray[DatabasePluginConstants.GROUP_ID].Length.ToString() + DatabasePluginConstants.Delimiter;
+            string sequenceFileName = lineDataArray[DatabasePluginConstants.SEQUENCE_FILE_NAME] + DatabasePluginConstants.Delimiter + lineDataArray[DatabasePluginConstants.SEQUENCE_FILE_NAME].Length.ToString() + DatabasePluginConstants.Delimiter;
+            string sequenceName = lineDataArray[DatabasePluginConstants.SEQUENCE_NAME] + DatabasePluginConstants.Delimiter + lineDataArray[DatabasePluginConstants.SEQUENCE_NAME].Length.ToString() + DatabasePluginConstants.Delimiter;
+            string propertyLookup = lineDataArray[DatabasePluginConstants.CATEGORY] + DatabasePluginConstants.Delimiter + lineDataArray[DatabasePluginConstants.CATEGORY].Length.ToString() + DatabasePluginConstants.Delimiter;
 
             string aliasName = "";
             string value = "";
@@ -645,7 +645,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
 
             // Only the alias name is used here. The value, value type and any-type outputs are
             // ignored for the key.
-            MiscUtil.GetPropertyInformation(mPropertyLoaderContext.Engine, valueTypeMask, lineDataArray[5], out aliasName, out value, out valueType, out anyType);
+            MiscUtil.GetPropertyInformation(mPropertyLoaderContext.Engine, valueTypeMask, lineDataArray[DatabasePluginConstants.PROPERTY_LOOKUP], out aliasName, out value, out valueType, out anyType);
 
             string aliasNamePropertyLoader = aliasName + DatabasePluginConstants.Delimiter + aliasName.Length.ToString() + DatabasePluginConstants.Delimiter;
             return groupId + sequenceFileName + sequenceName + propertyLookup + aliasNamePropertyLoader;

@@ -56,8 +56,9 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         internal const string SQLSet = " SET ";
         internal const string Table = " TABLE ";
 
-        internal readonly string[] GroupTableColumnNames = { "GROUP_ID", "NAME", "DESCRIPTION" };
-        internal readonly string[] PropertyTableColumnNames = { "ID", "GROUP_ID", "SEQUENCE_FILE_NAME", "SEQUENCE_NAME", "CATEGORY", "PROPERTY_LOOKUP", "VALUE" };
+        internal readonly string[] GroupTableColumnNames = { DatabasePluginConstants.GroupTable_ID, DatabasePluginConstants.GroupTable_Name, DatabasePluginConstants.GroupTable_DESC };
+        internal readonly string[] PropertyTableColumnNames = { DatabasePluginConstants.PropertyTable_ID, DatabasePluginConstants.PropertyTable_GroupId, DatabasePluginConstants.PropertyTable_SeqFileName, DatabasePluginConstants.PropertyTable_SeqName,
+                                                             DatabasePluginConstants.PropertyTable_Category, DatabasePluginConstants.PropertyTable_PropertyLookup, DatabasePluginConstants.PropertyTable_Value };
 
         #endregion Constants
 
@@ -142,8 +143,8 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             {
                 string constraintName = EncapsulateName("FK_" + tableName);
                 sql += "CONSTRAINT " + constraintName;
-                sql += " FOREIGN KEY (" + EncapsulateName(PropertyTableColumnNames[1]) + ")";
-                sql += " REFERENCES " + EncapsulateName(mGroupTableName) + " (" + EncapsulateName(GroupTableColumnNames[0]) + "),";
+                sql += " FOREIGN KEY (" + EncapsulateName(PropertyTableColumnNames[DatabasePluginConstants.GROUP_ID]) + ")";
+                sql += " REFERENCES " + EncapsulateName(mGroupTableName) + " (" + EncapsulateName(GroupTableColumnNames[DatabasePluginConstants.GROUP_TABLE_ID]) + "),";
                 sql += Environment.NewLine;
             }
             // Drops the final comma plus the newline, so that the last definition has no trailing
@@ -205,7 +206,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         /// </summary>
         private static bool IsNullable(int columnIndex)
         {
-            return (!(columnIndex == 1 || columnIndex == 5 || columnIndex == 4));
+            return (!(columnIndex == DatabasePluginConstants.GROUP_ID || columnIndex == DatabasePluginConstants.PROPERTY_LOOKUP || columnIndex == DatabasePluginConstants.CATEGORY));
         }
 
         /// <summary>
@@ -244,13 +245,13 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             }
             else
             {
-                if (columnIndex == 1)
+                if (columnIndex == DatabasePluginConstants.GROUP_ID)
                 {
                     // Same length as the group table's GROUP_ID key, so the foreign key columns
                     // match.
                     strDataType = "VARCHAR(64)";
                 }
-                else if (columnIndex == 2 || columnIndex == 3)
+                else if (columnIndex == DatabasePluginConstants.SEQUENCE_FILE_NAME || columnIndex == DatabasePluginConstants.SEQUENCE_NAME)
                 {
                     strDataType = " VARCHAR(255)";
                 }

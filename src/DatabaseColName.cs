@@ -20,11 +20,11 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             {
                 switch (i)
                 {
-                    case 1:
+                    case DatabasePluginConstants.GROUP_ID:
                         GroupColName = dataColumn[i].ToString();
                         break;
 
-                    case 2:
+                    case DatabasePluginConstants.SEQUENCE_FILE_NAME:
                         SeqFileColName = dataColumn[i].ToString();
                         break;
                 }

@@ -146,13 +146,13 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             // changes its column order, these indices must change with it.
             for (int i = 0; i < mPropertiesTable.Rows.Count; i++)
             {
-                string ColName = mPropertiesTable.Rows[i][2].ToString();
+                string ColName = mPropertiesTable.Rows[i][DatabasePluginConstants.SEQUENCE_FILE_NAME].ToString();
                 // A row is used when its alias is empty, so it applies to every file, or when the
                 // alias matches the target file name without regard to case. Every other row is
                 // skipped without a message.
                 if (string.IsNullOrEmpty(ColName) || MiscUtil.StringEqualsIgnoreCase(mSequenceFileAlias, ColName))
                 {
-                    groupID = mPropertiesTable.Rows[i][1].ToString();
+                    groupID = mPropertiesTable.Rows[i][DatabasePluginConstants.GROUP_ID].ToString();
                     // A new group header goes out when the group ID changes from the last kept
                     // row. An empty group ID also starts a new header on every row, and the
                     // dictionary lookup then throws unless the groups table has a row keyed by the
@@ -175,7 +175,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                     // The order of the four values must match the header order sent in
                     // SendColumnMappingToInterpretLine: Sequence, Category, PropertyLookup, Value.
                     List<String> PropertyInformationList = new List<String>();
-                    for (int j = 3; j <= 6; j++)
+                    for (int j = DatabasePluginConstants.SEQUENCE_NAME; j <= DatabasePluginConstants.VALUE; j++)
                     {
                         PropertyInformationList.Add(mPropertiesTable.Rows[i][j].ToString());
                     }

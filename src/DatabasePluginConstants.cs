@@ -51,7 +51,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
 
         internal const int GROUP_TABLE_NAME = 1;
 
-        internal const int GROUP_TABlE_DESC = 2;
+        internal const int GROUP_TABLE_DESC = 2;
 
         internal const string GROUP_END_MARKER = "<PropertyGroup>";
         internal const string DEFAULT_GROUP_TABLE = "GROUP_DESC";

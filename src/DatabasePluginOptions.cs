@@ -252,8 +252,8 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                     // First() throws on an empty list, but the pairs built above always have two
                     // elements.
                     string columnName = list.First();
-                    if ((MiscUtil.StringEqualsIgnoreCase(columnName, "SEQUENCE_FILE_NAME"))
-                        || (MiscUtil.StringEqualsIgnoreCase(columnName, "SEQUENCE_NAME")))
+                    if ((MiscUtil.StringEqualsIgnoreCase(columnName, DatabasePluginConstants.PropertyTable_SeqFileName))
+                        || (MiscUtil.StringEqualsIgnoreCase(columnName, DatabasePluginConstants.PropertyTable_SeqName)))
                     {
                       throw new InvalidDataException(ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "INVALID_FILTER_OPTION"));
                     }

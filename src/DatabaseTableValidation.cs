@@ -119,14 +119,14 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             {
                 switch (columnPosition)
                 {
-                    case 0:
-                        defaultColumName = "GROUP_ID";
+                    case DatabasePluginConstants.GROUP_TABLE_ID:
+                        defaultColumName = DatabasePluginConstants.GroupTable_ID;
                         break;
-                    case 1:
-                        defaultColumName = "NAME";
+                    case DatabasePluginConstants.GROUP_TABLE_NAME:
+                        defaultColumName = DatabasePluginConstants.GroupTable_Name;
                         break;
-                    case 2:
-                        defaultColumName = "DESCRIPTION";
+                    case DatabasePluginConstants.GROUP_TABLE_DESC:
+                        defaultColumName = DatabasePluginConstants.GroupTable_DESC;
                         break;
                 }
             }
@@ -134,26 +134,26 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             {
                 switch (columnPosition)
                 {
-                    case 0:
-                        defaultColumName = "ID";
+                    case DatabasePluginConstants.ID:
+                        defaultColumName = DatabasePluginConstants.PropertyTable_ID;
                         break;
-                    case 1:
-                        defaultColumName = "GROUP_ID";
+                    case DatabasePluginConstants.GROUP_ID:
+                        defaultColumName = DatabasePluginConstants.PropertyTable_GroupId;
                         break;
-                    case 2:
-                        defaultColumName = "SEQUENCE_FILE_NAME";
+                    case DatabasePluginConstants.SEQUENCE_FILE_NAME:
+                        defaultColumName = DatabasePluginConstants.PropertyTable_SeqFileName;
                         break;
-                    case 3:
-                        defaultColumName = "SEQUENCE_NAME";
+                    case DatabasePluginConstants.SEQUENCE_NAME:
+                        defaultColumName = DatabasePluginConstants.PropertyTable_SeqName;
                         break;
-                    case 4:
-                        defaultColumName = "CATEGORY";
+                    case DatabasePluginConstants.CATEGORY:
+                        defaultColumName = DatabasePluginConstants.PropertyTable_Category;
                         break;
-                    case 5:
-                        defaultColumName = "PROPERTY_LOOKUP";
+                    case DatabasePluginConstants.PROPERTY_LOOKUP:
+                        defaultColumName = DatabasePluginConstants.PropertyTable_PropertyLookup;
                         break;
-                    case 6:
-                        defaultColumName = "VALUE";
+                    case DatabasePluginConstants.VALUE:
+                        defaultColumName = DatabasePluginConstants.PropertyTable_Value;
                         break;
                 }
             }
