@@ -628,7 +628,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             string groupId = lineDataArray[DatabasePluginConstants.GROUP_ID] + DatabasePluginConstants.Delimiter + lineDataArray[DatabasePluginConstants.GROUP_ID].Length.ToString() + DatabasePluginConstants.Delimiter;
             string sequenceFileName = lineDataArray[DatabasePluginConstants.SEQUENCE_FILE_NAME] + DatabasePluginConstants.Delimiter + lineDataArray[DatabasePluginConstants.SEQUENCE_FILE_NAME].Length.ToString() + DatabasePluginConstants.Delimiter;
             string sequenceName = lineDataArray[DatabasePluginConstants.SEQUENCE_NAME] + DatabasePluginConstants.Delimiter + lineDataArray[DatabasePluginConstants.SEQUENCE_NAME].Length.ToString() + DatabasePluginConstants.Delimiter;
-            string propertyLookup = lineDataArray[DatabasePluginConstants.CATEGORY] + DatabasePluginConstants.Delimiter + lineDataArray[DatabasePluginConstants.CATEGORY].Length.ToString() + DatabasePluginConstants.Delimiter;
+            string category = lineDataArray[DatabasePluginConstants.CATEGORY] + DatabasePluginConstants.Delimiter + lineDataArray[DatabasePluginConstants.CATEGORY].Length.ToString() + DatabasePluginConstants.Delimiter;
 
             string aliasName = "";
             string value = "";
@@ -648,7 +648,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             MiscUtil.GetPropertyInformation(mPropertyLoaderContext.Engine, valueTypeMask, lineDataArray[DatabasePluginConstants.PROPERTY_LOOKUP], out aliasName, out value, out valueType, out anyType);
 
             string aliasNamePropertyLoader = aliasName + DatabasePluginConstants.Delimiter + aliasName.Length.ToString() + DatabasePluginConstants.Delimiter;
-            return groupId + sequenceFileName + sequenceName + propertyLookup + aliasNamePropertyLoader;
+            return groupId + sequenceFileName + sequenceName + category + aliasNamePropertyLoader;
         }
 
 

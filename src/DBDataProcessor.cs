@@ -16,7 +16,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
 
         DBQueryGenerator mDbQueryGenerator;
         DataManager mDataManager;
-        DatabaseConnection m_databaseConnection;
+        DatabaseConnection mDatabaseConnection;
         #endregion
 
         #region Constructor
@@ -28,11 +28,11 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         /// <param name="engine">Specifies the TestStand API Engine <see cref="Engine"/> object.</param>
         public DBDataProcessor(string connectionString, Engine engine)
         {
-            m_databaseConnection = new DatabaseConnection(connectionString,DBConstants.CONNECTION_NAME,engine);
-            mDbQueryGenerator = new DBQueryGenerator(m_databaseConnection);
+            mDatabaseConnection = new DatabaseConnection(connectionString,DBConstants.CONNECTION_NAME,engine);
+            mDbQueryGenerator = new DBQueryGenerator(mDatabaseConnection);
             // The data manager takes the identifier quote prefix and suffix from the generator, so
             // the generator has to be built first.
-            mDataManager = new DataManager(m_databaseConnection, mDbQueryGenerator.QuotePrefix, mDbQueryGenerator.QuoteSuffix);
+            mDataManager = new DataManager(mDatabaseConnection, mDbQueryGenerator.QuotePrefix, mDbQueryGenerator.QuoteSuffix);
         }
 
         /// <summary>
@@ -41,9 +41,9 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         /// </summary>
         internal DBDataProcessor(MetaDataManager metaDataManager)
         {
-            m_databaseConnection = new DatabaseConnection(metaDataManager);
-            mDbQueryGenerator = new DBQueryGenerator(m_databaseConnection);
-            mDataManager = new DataManager(m_databaseConnection, mDbQueryGenerator.QuotePrefix, mDbQueryGenerator.QuoteSuffix);
+            mDatabaseConnection = new DatabaseConnection(metaDataManager);
+            mDbQueryGenerator = new DBQueryGenerator(mDatabaseConnection);
+            mDataManager = new DataManager(mDatabaseConnection, mDbQueryGenerator.QuotePrefix, mDbQueryGenerator.QuoteSuffix);
         }
         #endregion
 

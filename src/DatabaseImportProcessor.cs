@@ -34,10 +34,10 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         SourceContents mSourceContents;
 
         /// <summary>
-        /// <para> A hash table containing the Group information read from a Database. The</para>
+        /// <para> A dictionary containing the Group information read from a Database. The</para>
         /// <para> Key is a string containing a GroupID from the Database field.</para>
-        /// <para> The Value is a LinkedList of strings containing the Group information read from a Database</para>
-        /// <para> of the same GroupID. The LinkedList contains the Group name, the Group Description</para>
+        /// <para> The Value is a List of strings containing the Group information read from a Database</para>
+        /// <para> of the same GroupID. The List contains the Group name, the Group Description</para>
         /// <para> string and Optional:LookupTableSequences for this group. In that order.</para>
         /// </summary>
         private Dictionary<string, List<string>> mGroupDictionary;
@@ -131,14 +131,14 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             // The alias is the file name without folder or extension. For example, a target path
             // ending in Tests\Power.seq gives "Power", which is compared with column 2 of each
             // row.
-            string mSequenceFileAlias = System.IO.Path.GetFileNameWithoutExtension(mPropertyLoaderContext.TargetSequenceFile.Path);
+            string sequenceFileAlias = System.IO.Path.GetFileNameWithoutExtension(mPropertyLoaderContext.TargetSequenceFile.Path);
 
             // If File don't have any Path that means it is a new file which is not yet saved.
-            if (string.IsNullOrEmpty(mSequenceFileAlias))
+            if (string.IsNullOrEmpty(sequenceFileAlias))
             {
                 // A file that has never been saved has no path, so its display name is used for
                 // matching instead.
-                mSequenceFileAlias = mPropertyLoaderContext.TargetSequenceFile.AsPropertyObjectFile().DisplayName;
+                sequenceFileAlias = mPropertyLoaderContext.TargetSequenceFile.AsPropertyObjectFile().DisplayName;
             }
 
             // Each row is read by position: column 2 is the sequence file alias, column 1 the
@@ -146,11 +146,11 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             // changes its column order, these indices must change with it.
             for (int i = 0; i < mPropertiesTable.Rows.Count; i++)
             {
-                string ColName = mPropertiesTable.Rows[i][DatabasePluginConstants.SEQUENCE_FILE_NAME].ToString();
+                string rowSequenceFileAlias = mPropertiesTable.Rows[i][DatabasePluginConstants.SEQUENCE_FILE_NAME].ToString();
                 // A row is used when its alias is empty, so it applies to every file, or when the
                 // alias matches the target file name without regard to case. Every other row is
                 // skipped without a message.
-                if (string.IsNullOrEmpty(ColName) || MiscUtil.StringEqualsIgnoreCase(mSequenceFileAlias, ColName))
+                if (string.IsNullOrEmpty(rowSequenceFileAlias) || MiscUtil.StringEqualsIgnoreCase(sequenceFileAlias, rowSequenceFileAlias))
                 {
                     groupID = mPropertiesTable.Rows[i][DatabasePluginConstants.GROUP_ID].ToString();
                     // A new group header goes out when the group ID changes from the last kept
@@ -194,16 +194,16 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         {
             // The data manager and its connection exist only inside this block, so the table
             // loading in Initialize has to happen here and not later.
-            using (MetaDataManager dataManager = new MetaDataManager(mPropertyLoaderContext.SourceLocation, DBConstants.CONNECTION_NAME, mPropertyLoaderContext.Engine))
+            using (MetaDataManager metaDataManager = new MetaDataManager(mPropertyLoaderContext.SourceLocation, DBConstants.CONNECTION_NAME, mPropertyLoaderContext.Engine))
             {
-                DatabaseTableValidation.ValidateTable(dataManager, mPluginOptions.GroupTableName,                                                                                TableType.Group_Table, mPropertyLoaderContext);
-                DatabaseTableValidation.ValidateTable(dataManager, mPluginOptions.PropertiesTableName,                                                                         TableType.Property_Table, mPropertyLoaderContext);
-                DatabaseTableValidation.ValidateFilterColumns(dataManager, mPluginOptions.PropertiesTableName, mPropertyLoaderContext, mPluginOptions.FilterOptions);
+                DatabaseTableValidation.ValidateTable(metaDataManager, mPluginOptions.GroupTableName, TableType.Group_Table, mPropertyLoaderContext);
+                DatabaseTableValidation.ValidateTable(metaDataManager, mPluginOptions.PropertiesTableName, TableType.Property_Table, mPropertyLoaderContext);
+                DatabaseTableValidation.ValidateFilterColumns(metaDataManager, mPluginOptions.PropertiesTableName, mPropertyLoaderContext, mPluginOptions.FilterOptions);
 
                 // Initialize GroupsTable and PropertiesTable if only Import or Export operation selected
                 if (mPropertyLoaderContext.Operation == Operation.Import || mPropertyLoaderContext.Operation == Operation.Export)
                 {
-                    Initialize(dataManager);
+                    Initialize(metaDataManager);
                 }
             }
         }
@@ -340,7 +340,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         /// </param>
         internal void SendPropertyGroupDataToInterpretLine(String GroupEndMarkerOrGroupID)
         {
-            List<string> GroupIDInformationHashTable;
+            List<string> GroupIDInformationList;
             List<string> GroupInformationList;
             string[] tempGroupInformation;
 
@@ -358,10 +358,10 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             if (mGroupDictionary.ContainsKey(GroupEndMarkerOrGroupID))
             {
                 // If GroupID is not null filter and store name and description.
-                GroupIDInformationHashTable = new List<string>();
-                if (this.mGroupDictionary.TryGetValue(GroupEndMarkerOrGroupID, out GroupIDInformationHashTable))
+                GroupIDInformationList = new List<string>();
+                if (this.mGroupDictionary.TryGetValue(GroupEndMarkerOrGroupID, out GroupIDInformationList))
                 {
-                    tempGroupInformation = GroupIDInformationHashTable.ToArray();
+                    tempGroupInformation = GroupIDInformationList.ToArray();
                     // Element 0 is the group name and element 1 the description, taken from
                     // columns 1 and 2 of the groups table. A groups table with fewer than three
                     // columns makes this indexing throw. Name and description are inserted as they
@@ -384,8 +384,8 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
 
 
         /// <summary>
-        /// Create a Hash table mapping GroupId with Group Data where 
-        /// Key is a GroupId and Value is a Linked list containing other column values for that key as entries
+        /// Create a dictionary mapping GroupId with Group Data where 
+        /// Key is a GroupId and Value is a list containing other column values for that key as entries
         /// </summary>
         internal void CreateGroupDictionary()
         {
@@ -397,10 +397,10 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             // loop through the rows
             for (int i = 0; i < totalNumRow; i++)
             {
-                // fill the linked list 
+                // fill the list
                 List<string> tempGroupInformationList = new List<string>();
                 // Column 0 is the key. The remaining columns are stored in column order.
-                string Key1 = mGroupsTable.Rows[i][0].ToString();
+                string groupId = mGroupsTable.Rows[i][0].ToString();
                 for (int j = 1; j < totalNumColumn; j++)
                 {
                     // we have name and description for a group name in this table
@@ -409,7 +409,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                 // Dictionary.Add throws on a duplicate group ID, so the groups table must hold
                 // unique IDs. The key comparison here is exact, while the group change test in
                 // ProcessDBData ignores case.
-                this.mGroupDictionary.Add(Key1, tempGroupInformationList);
+                this.mGroupDictionary.Add(groupId, tempGroupInformationList);
             }
         }
         #region IDisposable Members
