@@ -86,9 +86,8 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
 
         internal string BuildClearTableSQLStatement(string tableName)
         {
-            string sql = "";
             // Without a filter this deletes every row in the table.
-            sql = SQLDeleteFrom + " " + EncapsulateName(tableName) + Environment.NewLine;
+            string sql = SQLDeleteFrom + " " + EncapsulateName(tableName) + Environment.NewLine;
             sql = AddWhereClauseToSQL(sql);
             return sql;
 
@@ -307,8 +306,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
 
         internal string BuildSelectTableSQLStatement(string tableName)
         {
-            string sql = null;
-            sql = SQLSelect + "\t" + Environment.NewLine +
+            string sql = SQLSelect + "\t" + Environment.NewLine +
                 "*" + Environment.NewLine +
                 SQLFrom + Environment.NewLine +
                 EncapsulateName(tableName) + Environment.NewLine;

@@ -133,9 +133,9 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
                 mCommandBuilder.QuoteSuffix = mQuoteSuffix;
 
                 // get Insert, Update, Delete command
-                mDataAdapter.InsertCommand = (DbCommand)mCommandBuilder.GetInsertCommand();
-                mDataAdapter.UpdateCommand = (DbCommand)mCommandBuilder.GetUpdateCommand();
-                mDataAdapter.DeleteCommand = (DbCommand)mCommandBuilder.GetDeleteCommand();
+                mDataAdapter.InsertCommand = mCommandBuilder.GetInsertCommand();
+                mDataAdapter.UpdateCommand = mCommandBuilder.GetUpdateCommand();
+                mDataAdapter.DeleteCommand = mCommandBuilder.GetDeleteCommand();
             }
             catch (Exception ex)
             {
@@ -305,7 +305,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
         private bool IsConnectionOpen()
         {
             // A null connection counts as closed. ReConnect then dereferences it and throws.
-            return mDBConnection != null && mDBConnection.State == ConnectionState.Open ? true : false;
+            return mDBConnection != null && mDBConnection.State == ConnectionState.Open;
         }
 
         /// <summary>

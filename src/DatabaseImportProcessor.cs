@@ -358,7 +358,6 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             if (mGroupDictionary.ContainsKey(GroupEndMarkerOrGroupID))
             {
                 // If GroupID is not null filter and store name and description.
-                GroupIDInformationList = new List<string>();
                 if (this.mGroupDictionary.TryGetValue(GroupEndMarkerOrGroupID, out GroupIDInformationList))
                 {
                     tempGroupInformation = GroupIDInformationList.ToArray();

@@ -172,10 +172,9 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
             mProvider = DetermineProviderFromConnectionString(connectionString);
             mConnectionName = connectionName;
             mDbConnection = GetDbConnection(connectionString, mProvider);
-            string ServerInfo = "";
             try
             {
-                mDBMSTypes = GetDatabaseProduct(out ServerInfo);
+                mDBMSTypes = GetDatabaseProduct(out _);
             }
             catch
             {
@@ -186,9 +185,8 @@ namespace NationalInstruments.TestStand.PropertyLoader.AldeLor
 
         internal static DbConnection GetDbConnection(string connectionString, string provider)
         {
-            DbConnection dbConnection = null;
             DbProviderFactory factory = DbProviderFactories.GetFactory(provider);
-            dbConnection = factory.CreateConnection();
+            DbConnection dbConnection = factory.CreateConnection();
             dbConnection.ConnectionString = connectionString;
             dbConnection.Open();
             return dbConnection;
